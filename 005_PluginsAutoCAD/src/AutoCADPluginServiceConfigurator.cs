@@ -1,4 +1,5 @@
 using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Plugins.AutoCAD;

@@ -8,6 +8,8 @@ using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using WebSocketSharp;
 using WebSocketSharp.Server;
+using ErrorEventArgs = WebSocketSharp.ErrorEventArgs;
+using Timer = System.Timers.Timer;
 
 #pragma warning disable CA1860
 

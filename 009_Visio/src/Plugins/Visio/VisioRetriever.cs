@@ -63,6 +63,23 @@ namespace Plugins.Visio
 
         }
 
-       
+        /// <summary>
+        /// Answers from the cache when the window title is known; otherwise reads the active diagram and
+        /// keeps the answer under the title. A busy application answers none for now and is asked again.
+        /// </summary>
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            if (_documentsByTitle.TryGetValue(application.WindowTitle, out var cached))
+                return cached;
+
+            try
+            {
+                return _documentsByTitle[application.WindowTitle] = TryGetInfoFromVisio();
+            }
+            catch (COMException e) when ((uint)e.ErrorCode == RPC_E_SERVERCALL_RETRYLATER)
+            {
+                return null;
+            }
+        }
     }
 }
