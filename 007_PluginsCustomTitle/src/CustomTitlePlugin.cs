@@ -29,7 +29,8 @@ public class CustomTitlePlugin : IDisposable
         var userDataFolder = Path.Combine(settingsSnapshot.DataDir(), AppConstants.UserDataFolder);
         // This must run before InitDefaultFile, or a default file would already sit at the local
         // path and an edited old file would never move.
-        UpgradeConfigFile(userDataFolder, this.customTitleRetreiver.GetLocalRulesFilePath());
+        UpgradeConfigFile(Path.Combine(userDataFolder, Path.GetFileName(this.customTitleRetreiver.GetLocalRulesFilePath())),
+            this.customTitleRetreiver.GetLocalRulesFilePath());
 
         InitDefaultFile(this.customTitleRetreiver.GetLocalRulesFilePath());
 
