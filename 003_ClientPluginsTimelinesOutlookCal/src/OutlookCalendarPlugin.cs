@@ -1,3 +1,7 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Activities;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -24,6 +28,33 @@ public class OutlookCalendarPlugin
 
     private static readonly Func<Timeline, string> GetTimelineDefaultDisplayName =
         timeline => timeline.TimelineType.GetDefaultDisplayName();
+
+    /// <summary>
+    /// Registers the timeline type, its factories, the wizard, the fetcher and the day view loader
+    /// under the source type name when the plugin is constructed.
+    /// </summary>
+    public OutlookCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        OutlookCalendarDayViewLoader loader,
+        Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+        OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        var timelineType = GetOutlookCalendarTimeline(translator);
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory(SourceTypeName, timelineType.GetNewTimelineInstance);
+        timelineTypeRegistry.RegisterTimelineEntityFactory(SourceTypeName, CreateAda);
+
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName,
+            createAddOutlookCalendarSourceTimelineViewModel);
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName,
+                () => translator.GetTranslation(OutlookCalendarPluginDisplayNameTranslation))
+            .WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+    }
 
     private static TimelineType GetOutlookCalendarTimeline(ITranslator translator)
     {

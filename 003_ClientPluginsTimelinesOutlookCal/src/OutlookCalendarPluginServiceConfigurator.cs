@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,5 +11,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
         // Singletons: one loader and one fetcher are shared across the whole application.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        // Transient so each wizard run gets its own view model state.
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

@@ -1,7 +1,5 @@
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using Finkit.ManicTime.Client.Main.ServiceModel;
-using Finkit.ManicTime.Client.Main.Services;
 using Finkit.ManicTime.Client.Main.Views;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;

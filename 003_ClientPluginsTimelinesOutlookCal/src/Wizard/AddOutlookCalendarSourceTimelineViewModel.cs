@@ -264,10 +264,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
                 if (State.EditedTimeline == null)
                 {
-                    // A new timeline gets empty source fields; the calendar ids chosen below
-                    // identify what it draws from.
-                    timelineToSave = (OutlookCalendarTimeline)_timelineFactory.Create("", "");
-                    timelineToSave.SourceTypeName = "";
+                    // A new timeline is created under the plug-in's source and timeline type names.
+                    timelineToSave = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.SourceTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                    timelineToSave.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {

@@ -1,0 +1,61 @@
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+
+namespace Plugins.Tests;
+
+/// <summary>The host's services as the example host builds them, with one part's configurator run.</summary>
+public sealed class TestHost
+{
+    public TestHost(string contentDir, IServiceConfigurator configurator)
+    {
+        Context = new PluginContext { AssemblyDir = contentDir, ContentDir = contentDir, Spec = new PluginSpec() };
+        var services = new ServiceCollection()
+            .AddSingleton(Context)
+            .AddSingleton(new GlobalAppSettings(contentDir))
+            .AddSingleton<ITranslator, Translator>()
+            .AddSingleton<ITimelineTypeRegistry>(Registry)
+            .AddSingleton<ITimelineFactory>(Registry)
+            .AddSingleton<ITimelineEntityFactory>(Registry)
+            .AddSingleton<ISourceTypeRegistry>(Registry)
+            .AddSingleton<TimelinesMessageClient>();
+        configurator.ConfigureServices(services);
+        Provider = services.BuildServiceProvider();
+    }
+
+    public PluginContext Context { get; }
+    public TimelineRegistry Registry { get; } = new();
+    public ServiceProvider Provider { get; }
+
+    public T Get<T>() => Provider.GetRequiredService<T>();
+
+    /// <summary>A timeline from the factory registered for the source type, with the settings in its properties.</summary>
+    public Timeline Timeline(string sourceTypeName, string settingsJson)
+    {
+        var timeline = Registry.Create(sourceTypeName, sourceTypeName);
+        foreach (var property in JObject.Parse(settingsJson).Properties())
+            timeline.Properties[property.Name] = property.Value;
+        return timeline;
+    }
+
+    public Activity[] Fetch(string sourceTypeName, Timeline timeline, int start, int end) =>
+        Registry.GetActivityFetcher(sourceTypeName).Enumerate(timeline, start, end, null, DefaultNodeBehavior.None).ToArray();
+
+    /// <summary>What the day-view loader's callback receives first.</summary>
+    public (DayViewLoadResult Result, Exception Error) Load(string sourceTypeName, Timeline timeline, DateTime from, DateTime to)
+    {
+        var done = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
+        Registry.GetDayViewLoader(sourceTypeName).BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
+            (results, error) => done.TrySetResult((results?[timeline], error)));
+        return done.Task.WaitAsync(TimeSpan.FromMinutes(1)).Result;
+    }
+}
