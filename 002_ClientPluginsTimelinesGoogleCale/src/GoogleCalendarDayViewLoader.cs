@@ -1,9 +1,9 @@
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         {
                             // Each item is cast to GoogleCalendarTimeline, so any other timeline
                             // type lands in the per-item catch.
-                            onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline timeline) => timeline, (Timeline timeline) => new DayViewLoadResult(googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)item).TimelineKey, () => timelineEntityFactory.Create<Group>(item), () => timelineEntityFactory.Create<Activity>(item), ((GoogleCalendarTimeline)item).CalendarsToShow, fromLocalTime, toLocalTime), new Oblatix.ManicTime.Plugins.Folders.Folder[0], (object?)null)), null);
+                            onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline timeline) => timeline, (Timeline timeline) => new DayViewLoadResult(googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)item).TimelineKey, () => timelineEntityFactory.Create<Group>(item), () => timelineEntityFactory.Create<Activity>(item), ((GoogleCalendarTimeline)item).CalendarsToShow, fromLocalTime, toLocalTime), new Finkit.ManicTime.Plugins.Folders.Folder[0], (object?)null)), null);
                         }
                         catch (Exception ex)
                         {

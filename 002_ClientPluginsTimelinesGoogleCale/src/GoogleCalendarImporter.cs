@@ -1,10 +1,10 @@
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -35,7 +35,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 {
                     // The day start shift is read fresh for each calendar, so all-day filtering
                     // follows the current settings.
-                    Oblatix.ManicTime.Shared.Time.DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+                    Finkit.ManicTime.Shared.Time.DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
                     Group group = createGroup();
                     group.DisplayName = a.Title;
                     group.SourceId = a.Id;

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,5 +23,7 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        // Transient so each wizard run gets its own view model state.
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -12,14 +12,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public int GroupColor
         {
             // Yields the int default when no value is stored.
-            get => GetPropertyValueOrDefault<int>( ResourceStrings.Lookup(21760));
+            get => GetPropertyValueOrDefault<int>( ResourceStrings.Lookup(21735));
             set => Properties[ ResourceStrings.Lookup(21735)] = value;
         }
 
         public string[] CalendarsToShow
         {
             // Yields null when no calendar list is stored, so callers must handle a missing array.
-            get => GetPropertyValueOrDefault<string[]>( ResourceStrings.Lookup(22301));
+            get => GetPropertyValueOrDefault<string[]>( ResourceStrings.Lookup(22435));
             set => Properties[ ResourceStrings.Lookup(22435)] = value;
         }
 

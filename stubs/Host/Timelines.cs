@@ -69,7 +69,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public IDictionary<string, object> Properties { get; } = new ConcurrentDictionary<string, object>();
         public string SourceTypeName { get; set; }
         public string SourceAddress { get; set; }
-        public string TimelineKey { get; set; }
+        public string TimelineKey
+        {
+            get => GetPropertyValueOrDefault<string>(nameof(TimelineKey));
+            set => Properties[nameof(TimelineKey)] = value;
+        }
         public TimeSpan UpdateInterval { get; set; }
         public long Timestamp { get; set; }
 

@@ -1,0 +1,7 @@
+/// <summary>
+/// Hidden lookup (see shared/NOTES.md): its numbers are not in this tree, so every index answers 0.
+/// </summary>
+internal static class ArrayStore
+{
+    public static int GetInt(int index) => 0;
+}
