@@ -119,8 +119,7 @@ public static class Program
     {
         var timeline = registry.Create(sourceTypeName, sourceTypeName);
         timeline.SourceTypeName = sourceTypeName;
-        foreach (var property in JObject.Parse(File.ReadAllText(settingsFile)).Properties())
-            timeline.Properties[property.Name] = property.Value;
+        PropertyValue.CopyJson(File.ReadAllText(settingsFile), timeline.Properties);
         var (from, to) = (DateTime.Parse(start, CultureInfo.InvariantCulture), DateTime.Parse(end, CultureInfo.InvariantCulture));
         int AsInt(string text, DateTime time) => text.Contains('T')
             ? (int)(time - Minute.Origin).TotalMinutes

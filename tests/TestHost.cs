@@ -9,7 +9,6 @@ using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json.Linq;
 
 namespace Plugins.Tests;
 
@@ -42,8 +41,7 @@ public sealed class TestHost
     public Timeline Timeline(string sourceTypeName, string settingsJson)
     {
         var timeline = Registry.Create(sourceTypeName, sourceTypeName);
-        foreach (var property in JObject.Parse(settingsJson).Properties())
-            timeline.Properties[property.Name] = property.Value;
+        PropertyValue.CopyJson(settingsJson, timeline.Properties);
         return timeline;
     }
 

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ClientPlugins.Timelines.ExchangeCalendar.Properties;
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
@@ -60,7 +58,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // Results stream lazily, so the calendar is queried only when the caller starts
             // enumerating, and again on each new enumeration.
-            foreach (var activity in timelineEntityFactory.GetExchangeCalendarActivities(credentials, office365CalendarService, timeline, group, from, to))
+            foreach (var activity in timelineEntityFactory.GetExchangeCalendarActivities(credentials, office365CalendarService, timeline, group, from, to, pe, dayStartShift))
             {
                 yield return activity;
             }

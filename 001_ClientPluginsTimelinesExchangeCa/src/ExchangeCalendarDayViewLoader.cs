@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Folders;
@@ -10,7 +9,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Time;
-using Window = Finkit.ManicTime.Plugins.Groups.Window;
 using Finkit.ManicTime.Shared.AppSettings;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -57,7 +55,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             var group = timelineEntityFactory.Create<Group>(timeline);
                             // ToArray forces the fetch here, so a calendar failure is raised
                             // inside the try and reaches the callback.
-                            var activities = timelineEntityFactory.GetExchangeCalendarActivities(credentials, office365CalendarService, timeline, group, fromLocalTime.ToUniversalTime(), toLocalTime.ToUniversalTime()).ToArray();
+                            var activities = timelineEntityFactory.GetExchangeCalendarActivities(credentials, office365CalendarService, timeline, group, fromLocalTime.ToUniversalTime(), toLocalTime.ToUniversalTime(), pe, globalAppSettings.GetDayStartShift()).ToArray();
                             return new DayViewLoadResult(activities, new Folder[0], null);
                         }
                     );

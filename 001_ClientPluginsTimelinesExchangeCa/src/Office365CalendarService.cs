@@ -46,11 +46,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             if (origCredentials.ValidUntilUtc < DateTime.UtcNow.Add(updateOnFly) || origCredentials.SerializedTokenCache == null)
             {
                 // With no token cache there is nothing to refresh from, so a full sign-in is
-                // needed; otherwise a silent refresh that bypasses the cache gets a new token.
+                // needed; otherwise a silent refresh from the cache gets a new token.
                 if (origCredentials.SerializedTokenCache == null)
                     await _auth.AuthenticateAsync(token).ConfigureAwait(false);
                 else
-                await _auth.RefreshTokenSilentlyAsync(ignoreCache: true, token).ConfigureAwait(false);
+                await _auth.RefreshTokenSilentlyAsync(shouldAuthenticate: false, token).ConfigureAwait(false);
                 // The timeline is saved only when the credentials were renewed, and only when a
                 // timeline was passed in.
                 if (timeline != null)

@@ -2,6 +2,8 @@
 // changed by the example host's "set" command, and handed out as snapshots. Not the host's code.
 using System.Collections.Concurrent;
 using Finkit.ManicTime.Shared.Time;
+using System.IO;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Finkit.ManicTime.Shared.AppSettings
@@ -72,15 +74,23 @@ namespace Finkit.ManicTime.Shared.AppSettings
         }
     }
 
-    /// <summary>Settings and timeline properties hold either the value itself or the JSON it was read from.</summary>
-    internal static class PropertyValue
+    /// <summary>Settings and timeline properties hold plain values, or JSON arrays and objects as read.</summary>
+    public static class PropertyValue
     {
         public static T As<T>(object value) => value switch
         {
             T typed => typed,
-            JToken json => json.ToObject<T>(),
-            _ => default
+            null => default,
+            _ => (value as JToken ?? JToken.FromObject(value)).ToObject<T>()
         };
+
+        /// <summary>Copies a JSON object's values into the properties: plain values as they are, the rest as JSON.</summary>
+        public static void CopyJson(string json, IDictionary<string, object> properties)
+        {
+            using var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None };
+            foreach (var property in JObject.Load(reader).Properties())
+                properties[property.Name] = property.Value is JValue plain ? plain.Value : property.Value;
+        }
     }
 }
 

@@ -310,8 +310,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
     {
         try
         {
-            var exchangeCalendarTimeline = ((base.State.EditedTimeline == null) ? ((ExchangeCalendarTimeline)timelineFactory.Create("ExchangeCalendar", "ExchangeCalendar")) : ((ExchangeCalendarTimeline)base.State.EditedTimeline));
-            exchangeCalendarTimeline.SourceTypeName = "ExchangeCalendar";
+            var exchangeCalendarTimeline = ((base.State.EditedTimeline == null) ? ((ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName)) : ((ExchangeCalendarTimeline)base.State.EditedTimeline));
+            exchangeCalendarTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
             exchangeCalendarTimeline.DisplayName = (string.IsNullOrEmpty(Title) ? Translation.Current[TranslationKeys.Timeline.Exchange365.NewCalendar] : Title);
             // Seconds; an empty value falls back to 15. Validate has already replaced non-numeric
             // text with 15 before this runs.
