@@ -3,10 +3,6 @@
 // from standard input (see README).
 using System.Globalization;
 using System.Reflection;
-using Finkit.ManicTime.Activities;
-using Finkit.ManicTime.Client.ActivityTimelines;
-using Finkit.ManicTime.Client.Timelines.Messaging;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -39,15 +35,7 @@ public static class Program
         };
         var settings = new GlobalAppSettings(contentDir);
         var registry = new TimelineRegistry();
-        var services = new ServiceCollection()
-            .AddSingleton(context)
-            .AddSingleton(settings)
-            .AddSingleton<ITranslator, Translator>()
-            .AddSingleton<ITimelineTypeRegistry>(registry)
-            .AddSingleton<ITimelineFactory>(registry)
-            .AddSingleton<ITimelineEntityFactory>(registry)
-            .AddSingleton<ISourceTypeRegistry>(registry)
-            .AddSingleton<TimelinesMessageClient>();
+        var services = new ServiceCollection().AddHostServices(context, settings, registry);
         foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             ((IServiceConfigurator)Create(type, _ => context)).ConfigureServices(services);
         var provider = services.BuildServiceProvider();

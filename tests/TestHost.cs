@@ -1,5 +1,3 @@
-using Finkit.ManicTime.Client.ActivityTimelines;
-using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -18,15 +16,7 @@ public sealed class TestHost
     public TestHost(string contentDir, IServiceConfigurator configurator)
     {
         Context = new PluginContext { AssemblyDir = contentDir, ContentDir = contentDir, Spec = new PluginSpec() };
-        var services = new ServiceCollection()
-            .AddSingleton(Context)
-            .AddSingleton(new GlobalAppSettings(contentDir))
-            .AddSingleton<ITranslator, Translator>()
-            .AddSingleton<ITimelineTypeRegistry>(Registry)
-            .AddSingleton<ITimelineFactory>(Registry)
-            .AddSingleton<ITimelineEntityFactory>(Registry)
-            .AddSingleton<ISourceTypeRegistry>(Registry)
-            .AddSingleton<TimelinesMessageClient>();
+        var services = new ServiceCollection().AddHostServices(Context, new GlobalAppSettings(contentDir), Registry);
         configurator.ConfigureServices(services);
         Provider = services.BuildServiceProvider();
     }

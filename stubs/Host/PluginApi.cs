@@ -1,5 +1,10 @@
 // Stand-in of the host application's plug-in API: what the host hands a plug-in (its context and
 // service registration) and how it recognises a plug-in class. Not the host's code.
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ManicTime
@@ -24,6 +29,22 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
         public string AssemblyDir { get; init; }
         public string ContentDir { get; init; }
         public PluginSpec Spec { get; init; }
+    }
+
+    public static class HostServices
+    {
+        /// <summary>The services the host hands every plug-in.</summary>
+        public static IServiceCollection AddHostServices(this IServiceCollection services, PluginContext context,
+            GlobalAppSettings settings, TimelineRegistry registry) =>
+            services
+                .AddSingleton(context)
+                .AddSingleton(settings)
+                .AddSingleton<ITranslator, Translator>()
+                .AddSingleton<ITimelineTypeRegistry>(registry)
+                .AddSingleton<ITimelineFactory>(registry)
+                .AddSingleton<ITimelineEntityFactory>(registry)
+                .AddSingleton<ISourceTypeRegistry>(registry)
+                .AddSingleton<TimelinesMessageClient>();
     }
 }
 
