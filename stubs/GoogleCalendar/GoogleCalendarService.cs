@@ -37,7 +37,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     public class GoogleCalendarListItem
     {
         public string Id { get; set; }
-        public string Title { get; set; }
         public bool IsChecked { get; set; }
     }
 
@@ -71,7 +70,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string key) =>
-            (await ReadCalendars(key)).Select(c => new GoogleCalendarListItem { Id = c.Id, Title = c.Title }).ToArray();
+            (await ReadCalendars(key)).Select(c => new GoogleCalendarListItem { Id = c.Id }).ToArray();
 
         /// <summary>The calendars with the given ids (all where none are given) and their events that overlap from..to.</summary>
         public async Task<CalendarEventGroup[]> GetCalendarEvents(string key, DateTime from, DateTime to, string[] calendarIds)
