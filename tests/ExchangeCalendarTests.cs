@@ -46,12 +46,12 @@ public sealed class ExchangeCalendarTests : IDisposable
         $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.Group.DisplayName}: {a.DisplayName}{(a.IsActive ? "" : " (inactive)")}";
 
     /// <summary>The importer, with the timeline's token in the credentials as the fetcher puts it there.</summary>
-    private Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<string, string> decryptPassword = null)
+    private Activity[] GetEvents(ExchangeCalendarTimeline timeline)
     {
         if (timeline.AccessToken != null)
             host.Get<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(timeline);
         return ExchangeCalendarImporter.GetEvents(timeline, () => new Group(), () => new Activity(), From, To,
-            host.Get<Office365CalendarService>(), decryptPassword, TimeSpan.Zero);
+            host.Get<Office365CalendarService>(), null, TimeSpan.Zero);
     }
 
     [Fact]
@@ -84,14 +84,30 @@ public sealed class ExchangeCalendarTests : IDisposable
     [Fact]
     public void StoredCredentialsChooseTheLegacyServiceAndNoneFail()
     {
-        var legacy = Timeline(SignedIn("""[ "work" ]""").Replace("{", """{ "UserName": "me", "Password": "c2VjcmV0", """));
+        var mailbox = Path.Combine(contentDir, "mailbox.json");
+        File.WriteAllText(mailbox, """
+            { "UserName": "me", "Password": "secret", "Items": [
+              { "ItemId": { "Id": "l1" }, "Subject": "Holiday", "IsAllDayEvent": true, "Start": "2026-12-14T00:00:00Z", "End": "2026-12-15T00:00:00Z" },
+              { "ItemId": { "Id": "l2" }, "Subject": "Deploy", "Location": "Lab", "Start": "2026-12-14T23:00:00Z", "End": "2026-12-15T02:00:00Z" },
+              { "ItemId": { "Id": "l3" }, "Subject": "Later", "Start": "2026-12-16T10:00:00Z", "End": "2026-12-16T11:00:00Z" } ] }
+            """);
+        Environment.SetEnvironmentVariable("EXCHANGE_WS_MAILBOX", mailbox);
+        try
+        {
+            var day = From.AddDays(1);
+            var legacy = Timeline(SignedIn("""[ "work" ]""").Replace("{", """{ "UserName": "me", "Password": "c2VjcmV0", """));
+            var fetched = host.Fetch(Name, legacy, (int)(From - Minute.Origin).TotalMinutes, (int)(day - Minute.Origin).TotalMinutes);
+            Assert.Equal(["14 00:00-15 00:00 All: Holiday (inactive)", "14 23:00-15 00:00 All: Deploy (Location: Lab)"], fetched.Select(Describe));
 
-        Assert.Throws<OperationCanceledException>(() => GetEvents(legacy, stored => throw new OperationCanceledException(stored)));
-        Assert.Equal("secret", host.Get<IPE>().Decrypt("c2VjcmV0"));
+            var (result, error) = host.Load(Name, Timeline("""{ "UserName": "me", "Password": "d3Jvbmc=" }"""), From, day);
+            Assert.Null(result);
+            Assert.IsType<System.ServiceModel.Security.MessageSecurityException>(error);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EXCHANGE_WS_MAILBOX", null);
+        }
         Assert.Equal("Unknown connection type invalid times", Assert.Throws<Exception>(() => GetEvents(Timeline("{}"))).Message);
-        var (result, error) = host.Load(Name, Timeline("{}"), From, To);
-        Assert.Null(result);
-        Assert.NotNull(error);
     }
 
     [Fact]

@@ -15,7 +15,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             services.AddSingleton<Office365Credentials>();
             services.AddSingleton<DataAccessApi>();
             services.AddSingleton<Office365CalendarService>();
-            services.AddSingleton<IPE, StoredPasswordDecoder>();
             services.AddSingleton<ExchangeCalendarActivityFetcher>();
             services.AddSingleton<ExchangeCalendarDayViewLoader>();
             // Transient so each wizard run gets its own view model state.

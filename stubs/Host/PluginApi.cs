@@ -40,6 +40,7 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
                 .AddSingleton(context)
                 .AddSingleton(settings)
                 .AddSingleton<ITranslator, Translator>()
+                .AddSingleton<IPE, StoredPasswordDecoder>()
                 .AddSingleton<ITimelineTypeRegistry>(registry)
                 .AddSingleton<ITimelineFactory>(registry)
                 .AddSingleton<ITimelineEntityFactory>(registry)
