@@ -92,7 +92,7 @@ public static class Program
                         break;
                 }
             }
-            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or IOException or Newtonsoft.Json.JsonException)
+            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or IOException or Newtonsoft.Json.JsonException or InvalidOperationException)
             {
                 Console.WriteLine($"bad command: {e.Message}");
             }
