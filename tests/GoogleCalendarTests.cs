@@ -3,6 +3,8 @@ using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.Time;
+using System.ComponentModel;
+using Finkit.ManicTime.Client.Main.Views;
 using Xunit;
 
 namespace Plugins.Tests;
@@ -66,6 +68,36 @@ public sealed class GoogleCalendarTests : IDisposable
         (result, error) = host.Load(Name, Timeline("never"), Day, Day.AddDays(2));
         Assert.Null(result);
         Assert.Contains("has not signed in", error.InnerException?.Message);
+    }
+
+    [Fact]
+    public void TheWizardShowsACalendarListThatFailsAndClearsTheFailureOnARetry()
+    {
+        var wizard = host.Get<AddGoogleCalendarTimelineViewModel>();
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = Timeline("never") };
+        Settle(wizard, nameof(wizard.ConnectionSuccessful), () => wizard.OnViewLoaded(false));
+        Assert.False(wizard.ConnectionSuccessful);
+
+        var dataFile = Path.Combine(contentDir, "google-calendar.json");
+        File.Move(dataFile, dataFile + ".away");
+        wizard = host.Get<AddGoogleCalendarTimelineViewModel>();
+        wizard.State = new TimelineEditorWizardState();
+        Settle(wizard, "ConnectionStatusVisibility", wizard.AuthorizeCommand.Execute);
+        Assert.False(wizard.ConnectionSuccessful);
+
+        File.Move(dataFile + ".away", dataFile);
+        Settle(wizard, "ConnectionStatusVisibility", wizard.AuthorizeCommand.Execute);
+        Assert.True(wizard.ConnectionSuccessful);
+        Assert.Equal(["work", "home", "other"], wizard.CalendarList.Select(c => c.Id));
+    }
+
+    /// <summary>Runs a wizard step and waits until the wizard raises the property's change.</summary>
+    private static void Settle(INotifyPropertyChanged wizard, string property, Action step)
+    {
+        var raised = new TaskCompletionSource();
+        wizard.PropertyChanged += (_, e) => { if (e.PropertyName == property) raised.TrySetResult(); };
+        step();
+        Assert.True(raised.Task.Wait(TimeSpan.FromSeconds(10)), property + " was not raised");
     }
 
     public void Dispose() => Directory.Delete(contentDir, true);

@@ -172,6 +172,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     // Same one-day rule as on the Office 365 path, compared in local time.
                     if (from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime()) continue;
                 }
+                // A timed item from the widened fetch that lies wholly outside [from, to] is left out.
+                else if (item.End.ToLocalTime() <= from || item.Start.ToLocalTime() >= to) continue;
 
                 var newActivity = getNewActivity();
                 newActivity.SourceId = item.ItemId.Id;

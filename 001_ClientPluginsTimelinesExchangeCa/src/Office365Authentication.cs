@@ -88,6 +88,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // Loads the saved cache into the new application; without it GetAccountsAsync
                 // finds no accounts.
                 publicClientApplication.UserTokenCache.SetBeforeAccess(TokenCache_BeforeAccess);
+                // Hooked before the silent call so a cache renewed during it is captured into
+                // _tokenCacheBytes before it is handed to the credentials below.
+                publicClientApplication.UserTokenCache.SetAfterAccess(TokenCache_AfterAccess);
                 var accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(true);
                 // With no cached account FirstOrDefault gives null, which makes the silent call
                 // fail with MsalUiRequiredException and fall back to interactive sign-in.
@@ -96,9 +99,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         accounts.FirstOrDefault())
                     .ExecuteAsync();
 
-                // Registered after the silent call, so any cache change made during it is not
-                // serialized into _tokenCacheBytes here.
-                publicClientApplication.UserTokenCache.SetAfterAccess(TokenCache_AfterAccess);
                 _office365Credentials.SetGlobalCredentials(authResult, _tokenCacheBytes, MsalV3ApplicationFormat);
 
                 publicClientApplication = null;

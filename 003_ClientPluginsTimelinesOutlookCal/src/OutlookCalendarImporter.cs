@@ -127,14 +127,14 @@ public static class OutlookCalendarImporter
                 calendarGroup.SourceId = outlookCalendar.OutlookCalendarId;
                 outlookGroups.SetDefaultGroup(calendarGroup);
 
-                // The items are sorted and recurrences are included before Find runs. The order
+                // The items are sorted and recurrences are included before Restrict runs. The order
                 // matters because recurring occurrences are only expanded on a sorted collection
                 // with IncludeRecurrences set.
                 items.GetType().InvokeMember(ResourceStrings.GetString(34053),
                     System.Reflection.BindingFlags.InvokeMethod, null, items, [ResourceStrings.GetString(34168), false]);
                 items.GetType().InvokeMember("IncludeRecurrences",
                     System.Reflection.BindingFlags.SetProperty, null, items, [true]);
-                var foundItems = items.GetType().InvokeMember("Find",
+                var foundItems = items.GetType().InvokeMember("Restrict",
                     System.Reflection.BindingFlags.InvokeMethod, null, items, [restrictString])!;
                 var appointmentItem = foundItems.GetType().InvokeMember(ResourceStrings.GetString(34160),
                     System.Reflection.BindingFlags.InvokeMethod, null, foundItems, null);
@@ -248,7 +248,7 @@ public static class OutlookCalendarImporter
                     // Each item is released before fetching the next, so COM references do not
                     // pile up over a long calendar.
                     Marshal.ReleaseComObject(appointmentItem);
-                    appointmentItem = foundItems.GetType().InvokeMember("FindNext",
+                    appointmentItem = foundItems.GetType().InvokeMember("GetNext",
                         System.Reflection.BindingFlags.InvokeMethod, null, foundItems, null);
                 }
 

@@ -270,10 +270,9 @@ namespace Plugins.CustomTitle
 					configString = File.ReadAllText(filePath, Encoding.UTF8);
 				});
 
-				// Lines are split on Environment.NewLine only, so a file with a different line
-				// ending becomes one long line. Lines starting with '#' and lines whose first tab
+				// Lines end in CR LF or LF. Lines starting with '#' and lines whose first tab
 				// is missing or at position zero are dropped.
-				return configString.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+				return configString.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
 										.Where(c => !c.StartsWith("#") && c.IndexOfAny(new[] { '\t' }) > 0)
 										.Select(c =>
 										{

@@ -161,7 +161,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       if (!isNewTimeline)
       {
         Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? State.EditedTimeline.DisplayName : Translation.Current[LocId.DefaultNameGoogleCalendar];
-        await LoadCalendarListAsync();
+        // A list that fails to load is shown through Error, as after a sign-in.
+        try
+        {
+          await LoadCalendarListAsync();
+        }
+        catch (Exception ex)
+        {
+          Error = ex;
+        }
       }
       // Sign-in is only offered for a new timeline; an edited one already holds its key and loads
       // its calendars directly.
@@ -170,6 +178,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
     private async Task DefineDataTimeline()
     {
+      // A new attempt starts without the last attempt's error.
+      error = null;
       try
       {
         IsRefreshing = true;
@@ -253,8 +263,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
       timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current[LocId.DefaultNameGoogleCalendar] : Title;
       // Saving always resets the refresh interval to 15 minutes, including for edited timelines.
       timeline.UpdateInterval = TimeSpan.FromMinutes(15);
-      // Throws if CalendarList is still null, as when the list never loaded.
-      var calendarList = CalendarList.Where(x => x.IsChecked).ToArray();
+      // A list that never loaded counts as no calendar ticked.
+      var calendarList = CalendarList?.Where(x => x.IsChecked).ToArray() ?? [];
 
       // At least one calendar must be ticked; otherwise the page stays open with an error and the
       // status panel shown.
